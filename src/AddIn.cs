@@ -1341,7 +1341,7 @@ public class AddIn : ContextMenuAddIn
                 // ImportEntry always leaves the entry Imported or Failed, which decides the row
                 // status.
                 form.SetState(task.Id, job.JobId, EntryState(entry), entry.Imported
-                    ? BlockStatus.Imported : BlockStatus.Failed);
+                    ? BlockStatus.Done : BlockStatus.Failed);
             }
             else if (job.State == JobState.Failed)
             {
@@ -1354,7 +1354,7 @@ public class AddIn : ContextMenuAddIn
             {
                 bool running = job.State == JobState.Running;
                 form.SetState(task.Id, job.JobId, running ? "转换中" : "排队",
-                    running ? BlockStatus.Running : BlockStatus.Waiting);
+                    running ? BlockStatus.Running : BlockStatus.Queued);
             }
         }
         // The task is saved after every poll, so progress made before a close, a timeout or an
@@ -1387,7 +1387,7 @@ public class AddIn : ContextMenuAddIn
                 else
                     ImportEntry(api, task, entry, groupByName, fallbackGroup, entry.JobId);
                 form.SetState(task.Id, entry.JobId, EntryState(entry), entry.Imported
-                    ? BlockStatus.Imported : BlockStatus.Failed);
+                    ? BlockStatus.Done : BlockStatus.Failed);
             }
             else if (state == JobState.Failed)
             {
@@ -1399,7 +1399,7 @@ public class AddIn : ContextMenuAddIn
             {
                 bool running = state == JobState.Running;
                 form.SetState(task.Id, entry.JobId, running ? "转换中" : "排队",
-                    running ? BlockStatus.Running : BlockStatus.Waiting);
+                    running ? BlockStatus.Running : BlockStatus.Queued);
             }
         }
         UpdateTaskState(task);

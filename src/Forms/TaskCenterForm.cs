@@ -6,9 +6,6 @@ using MigratorAddIn.Model;
 
 namespace MigratorAddIn.Forms
 {
-    /// <summary>单个程序块的迁移状态。</summary>
-    public enum BlockStatus { Queued, Running, Done, Failed }
-
     /// <summary>
     /// 任务中心窗口：列出本批所有程序块，并显示它们的迁移进度 / 状态。
     /// </summary>
@@ -246,6 +243,7 @@ namespace MigratorAddIn.Forms
             if (string.Equals(kind, "txt2lad", StringComparison.OrdinalIgnoreCase)) return "文本转梯形图";
             if (string.Equals(kind, "reverse-docs", StringComparison.OrdinalIgnoreCase)) return "逆向文档";
             if (string.Equals(kind, "block-sim", StringComparison.OrdinalIgnoreCase)) return "程序块仿真";
+            if (string.Equals(kind, "tia-context", StringComparison.OrdinalIgnoreCase)) return "知识图谱";
             return "LAD转SCL";
         }
 
