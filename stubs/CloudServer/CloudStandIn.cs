@@ -228,6 +228,8 @@ namespace CloudServer
                         Amount = body.ContainsKey("amount") ? Convert.ToInt32(body["amount"]) : 0,
                     };
                 }
+                // Tells a tester which order waits; it stays unpaid until marked through test-mark-paid.
+                Console.WriteLine("order " + orderId + " created, unpaid");
                 string codeUrl = "weixin://wxpay/bizpayurl?pr=" + Uri.EscapeDataString(orderId);
                 SendJson(ctx, 200, new Dictionary<string, object>
                 {

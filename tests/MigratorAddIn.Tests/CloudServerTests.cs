@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using CloudServer;
 using MigratorAddIn.Model;
@@ -31,11 +29,7 @@ namespace MigratorAddIn.Tests
                 "{\"v21\":[{\"version\":\"1.0.0\",\"downloadUrl\":\"https://dl.test/1.0.0\",\"notes\":\"旧版\"}," +
                 "{\"version\":\"1.2.0\",\"downloadUrl\":\"https://dl.test/1.2.0\",\"notes\":\"新增批量转换\"}," +
                 "{\"version\":\"1.1.5\",\"downloadUrl\":\"https://dl.test/1.1.5\",\"notes\":\"修复\"}]}");
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _cloud = new CloudStandIn(port, releases);
+            _cloud = new CloudStandIn(TestHost.FreePort(), releases);
             _cloud.Start();
         }
 
