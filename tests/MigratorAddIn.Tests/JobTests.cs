@@ -95,6 +95,16 @@ namespace MigratorAddIn.Tests
             return true;
         }
 
+        /// <summary>Fills the requirement form (text, then block name) and clicks 生成.</summary>
+        private static bool Generate(Form form, string text, string blockName = "")
+        {
+            var boxes = Dialogs.All(form).OfType<TextBox>().ToList();
+            boxes.First().Text = text;
+            boxes.Last().Text = blockName;
+            Dialogs.Click(form, "生成");
+            return true;
+        }
+
         private static bool Continue(Form form)
         {
             if (form is MigratePreflightForm)
@@ -171,7 +181,6 @@ namespace MigratorAddIn.Tests
             {
                 if (form is Txt2SclForm)
                 {
-                    var boxes = Dialogs.All(form).OfType<TextBox>().ToList();
                     if (attempts++ == 0)
                     {
                         Dialogs.Click(form, "生成");
@@ -179,10 +188,7 @@ namespace MigratorAddIn.Tests
                     }
                     if (Application.OpenForms.Cast<Form>().Any(f => f != form && f.Visible && f.Opacity != 0 && !(f is Txt2SclForm)))
                         return false;
-                    boxes[0].Text = "电机启停控制，带故障复位。";
-                    boxes[1].Text = "MotorCtrl";
-                    Dialogs.Click(form, "生成");
-                    return true;
+                    return Generate(form, "电机启停控制，带故障复位。", "MotorCtrl");
                 }
                 return Close(form);
             }), _plc.BlockGroup);
@@ -199,11 +205,7 @@ namespace MigratorAddIn.Tests
             Run("文本转梯形图", PayAndFinish(form =>
             {
                 if (form is Txt2SclForm)
-                {
-                    Dialogs.All(form).OfType<TextBox>().First().Text = "传送带顺序启动。";
-                    Dialogs.Click(form, "生成");
-                    return true;
-                }
+                    return Generate(form, "传送带顺序启动。");
                 return Close(form);
             }), Block("Calc"));
 
@@ -225,12 +227,7 @@ namespace MigratorAddIn.Tests
             var first = Run("文本转SCL", form =>
             {
                 if (form is Txt2SclForm)
-                {
-                    Dialogs.All(form).OfType<TextBox>().First().Text = "水泵轮换。";
-                    Dialogs.All(form).OfType<TextBox>().Last().Text = "PumpSwap";
-                    Dialogs.Click(form, "生成");
-                    return true;
-                }
+                    return Generate(form, "水泵轮换。", "PumpSwap");
                 if (form is WeChatPaymentForm payment)
                 {
                     TestHost.PayFor(payment);
@@ -275,11 +272,7 @@ namespace MigratorAddIn.Tests
             var dialogs = Run("文本转SCL", form =>
             {
                 if (form is Txt2SclForm)
-                {
-                    Dialogs.All(form).OfType<TextBox>().First().Text = "报警灯闪烁。";
-                    Dialogs.Click(form, "生成");
-                    return true;
-                }
+                    return Generate(form, "报警灯闪烁。");
                 if (form is WeChatPaymentForm)
                 {
                     Dialogs.Click(form, "关闭");
