@@ -24,6 +24,9 @@ namespace MigratorAddIn.Services
         /// </summary>
         private readonly string _filePath;
 
+        /// <summary>True when the last Load found the file but could not read it.</summary>
+        private bool _unreadable;
+
         public TaskStore() : this(DefaultPath())
         {
         }
@@ -57,6 +60,7 @@ namespace MigratorAddIn.Services
         public List<TaskRecord> Load()
         {
             var tasks = new List<TaskRecord>();
+            _unreadable = false;
             try
             {
                 // A missing or blank file gives an empty list without any error.
@@ -78,6 +82,7 @@ namespace MigratorAddIn.Services
             {
                 // Any failure throws away the records read so far, rather than returning a partial
                 // list.
+                _unreadable = true;
                 return new List<TaskRecord>();
             }
             return tasks;
@@ -123,8 +128,10 @@ namespace MigratorAddIn.Services
         public void AddOrUpdate(TaskRecord task)
         {
             if (task == null) throw new ArgumentNullException("task");
-            // Each call reloads and rewrites the whole file.
+            // Each call reloads and rewrites the whole file. A file that could not be read is left
+            // as it is, so its records are not overwritten; the next call saves the task again.
             var tasks = Load();
+            if (_unreadable) return;
             // Ids are matched ordinally and the first match is replaced. Two null Ids count as
             // equal.
             var index = tasks.FindIndex(t => string.Equals(t.Id, task.Id, StringComparison.Ordinal));

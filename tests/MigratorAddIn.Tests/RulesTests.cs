@@ -64,6 +64,8 @@ namespace MigratorAddIn.Tests
 
             File.WriteAllText(path, "{\"tasks\": [ {\"id\": ");
             Assert.Empty(store.Load());
+            store.AddOrUpdate(new TaskRecord { Id = "c" });
+            Assert.Equal("{\"tasks\": [ {\"id\": ", File.ReadAllText(path));
         }
 
         [Fact]
