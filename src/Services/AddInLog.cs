@@ -23,12 +23,12 @@ namespace MigratorAddIn.Services
         {
             try
             {
-                // The flag is set before ResolvePath runs, so the path is worked out once per
-                // process. If that yields null, logging stays off from then on.
+                // The flag is set after ResolvePath runs, so another thread never sees it set while
+                // the path is still null. If that yields null, logging stays off from then on.
                 if (!s_ready)
                 {
-                    s_ready = true;
                     s_path = ResolvePath();
+                    s_ready = true;
                 }
 
                 if (string.IsNullOrEmpty(s_path))
