@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using MigratorAddIn.Forms;
 using MigratorAddIn.Model;
 using MigratorAddIn.Services;
@@ -2198,9 +2199,15 @@ public class AddIn : ContextMenuAddIn
         string tempFile = Path.Combine(Path.GetTempPath(), "ladmigr_import_" + originalBlockName + ".xml");
         try
         {
+            // The result carries the source block's name, so the block is renamed in the XML before
+            // the import; otherwise Override would replace the source block itself.
+            var doc = XDocument.Parse(sclXml, LoadOptions.PreserveWhitespace);
+            doc.Root?.Elements()
+                .FirstOrDefault(e => e.Name.LocalName.StartsWith("SW.Blocks.", StringComparison.Ordinal))
+                ?.Element("AttributeList")?.Element("Name")?.SetValue(originalBlockName + "_scl");
             // WriteAllText without an encoding argument writes UTF-8 without a BOM.
-            File.WriteAllText(tempFile, sclXml);
-            // With Override, a block of the same name already in the group is replaced.
+            File.WriteAllText(tempFile, doc.ToString(SaveOptions.DisableFormatting));
+            // With Override, an earlier "_scl" block of the same name in the group is replaced.
             IList<PlcBlock> imported = group.Blocks.Import(
                 new System.IO.FileInfo(tempFile),
                 ImportOptions.Override,

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Windows.Forms;
 using MigratorAddIn.Forms;
 using MigratorAddIn.Services;
@@ -171,6 +172,19 @@ namespace MigratorAddIn.Tests
             Assert.Equal("lad2scl", task.Kind);
             Assert.Equal("imported", task.State);
             Assert.Equal(new[] { "Motor", "Valve" }, task.Entries.Select(e => e.BlockName));
+        }
+
+        [Fact]
+        public void LadToSclImportsABlockXmlResultBesideItsSourceBlock()
+        {
+            // A result in block XML carries the source block's name, as the export does.
+            string xml = File.ReadAllText(Path.Combine(_blocks, "Motor.xml")).Replace(">LAD<", ">SCL<");
+            var addIn = new AddInProvider(_host.Portal).ContextMenuAddIns().Single();
+            typeof(AddIn).GetMethod("ImportBlock", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(addIn, new object[] { _plc.BlockGroup, "Motor", xml });
+
+            Assert.Contains(">LAD<", File.ReadAllText(Path.Combine(_blocks, "Motor.xml")));
+            Assert.Contains(">SCL<", File.ReadAllText(Path.Combine(_blocks, "Motor_scl.xml")));
         }
 
         [Fact]
