@@ -138,7 +138,7 @@ namespace MigratorAddIn.Forms
             }
         }
 
-        private void OnPollTick(object sender, EventArgs e)
+        private async void OnPollTick(object sender, EventArgs e)
         {
             var watch = _pollWatch;
             // This is checked before any request, so Paid stays false on timeout.
@@ -151,12 +151,15 @@ namespace MigratorAddIn.Forms
             }
 
             string status;
+            // The request is awaited, so a slow server does not freeze the dialog. The timer pauses
+            // meanwhile and resumes afterwards unless the dialog has closed.
+            _pollTimer.Stop();
             try
             {
                 using (var http = new HttpClient())
-                using (var response = http.GetAsync(_pollUrl).Result)
+                using (var response = await http.GetAsync(_pollUrl))
                 {
-                    var json = response.Content.ReadAsStringAsync().Result;
+                    var json = await response.Content.ReadAsStringAsync();
 
                     if (!response.IsSuccessStatusCode)
                     {
@@ -181,13 +184,17 @@ namespace MigratorAddIn.Forms
                 _urlLabel.Text = "状态检查失败：" + ex.Message + "（重试中）";
                 return;
             }
+            finally
+            {
+                _pollTimer?.Start();
+            }
 
             // Any other status, including null, counts as still waiting.
             if (string.Equals(status, "paid", StringComparison.OrdinalIgnoreCase))
             {
                 // Paid is set before Close so callers reading it after the dialog returns see it.
                 Paid = true;
-                _pollTimer.Stop();
+                _pollTimer?.Stop();
                 _titleLabel.Text = "支付成功，正在开始迁移...";
                 _closeButton.Text = "继续";
                 Close();

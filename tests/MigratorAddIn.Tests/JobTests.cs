@@ -1,8 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using MigratorAddIn.Forms;
 using MigratorAddIn.Services;
@@ -297,6 +301,59 @@ namespace MigratorAddIn.Tests
 
             Assert.Contains("支付未完成", dialogs.Seen.Last());
             Assert.False(File.Exists(Path.Combine(_host.AppFolder, "tasks.json")));
+        }
+
+        [Fact]
+        public void PaymentDialogStaysResponsiveWhileTheOrderServerIsSlow()
+        {
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            int polls = 0;
+            var slow = new Thread(() =>
+            {
+                // The first poll is held for four seconds without an answer, later ones are closed at once.
+                try
+                {
+                    while (true)
+                        using (server.AcceptTcpClient())
+                            if (Interlocked.Increment(ref polls) == 1)
+                                Thread.Sleep(4000);
+                }
+                catch (Exception)
+                {
+                    // Stop ends the loop.
+                }
+            });
+            slow.Start();
+            var context = SynchronizationContext.Current;
+            // The host's UI thread runs with the Windows Forms context, as TIA Portal's does.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            try
+            {
+                string pollUrl = "http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/order";
+                using (var payment = new WeChatPaymentForm("", "", pollUrl, 100))
+                {
+                    payment.Show();
+                    var watch = Stopwatch.StartNew();
+                    long last = 0, longest = 0;
+                    while (watch.ElapsedMilliseconds < 9000)
+                    {
+                        Application.DoEvents();
+                        longest = Math.Max(longest, watch.ElapsedMilliseconds - last);
+                        last = watch.ElapsedMilliseconds;
+                        Thread.Sleep(20);
+                    }
+                    Assert.True(longest < 1000, "the dialog froze for " + longest + " ms");
+                    Assert.Contains("状态检查失败", Dialogs.Text(payment));
+                    Assert.True(polls >= 2, "polling did not resume after the slow answer");
+                }
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(context);
+                server.Stop();
+                slow.Join();
+            }
         }
 
         [Fact]
