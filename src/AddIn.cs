@@ -1378,8 +1378,8 @@ public class AddIn : ContextMenuAddIn
                 continue;
 
             string? result;
-            string? detail;
-            JobState state = api.GetState(entry.JobId, out result, out detail);
+            string? format;
+            JobState state = api.GetState(entry.JobId, out result, out format);
             if (state == JobState.Done)
             {
                 // Document kinds are saved to disk; every other kind is imported into the project.
@@ -1457,15 +1457,15 @@ public class AddIn : ContextMenuAddIn
                 throw new InvalidOperationException(
                     "无法定位块 '" + entry.BlockName + "' 所在的块组，请打开其原项目或在树中选择目标块组。");
 
-            string? detail;
+            string? format;
             string? resultXml;
-            JobState state = api.GetState(jobId, out resultXml, out detail);
+            JobState state = api.GetState(jobId, out resultXml, out format);
             if (state != JobState.Done || resultXml == null)
                 throw new InvalidOperationException("云端转换未返回结果。");
 
-            // The job detail carries the result format. "simaticml" is imported as block XML,
+            // The result format decides the import. "simaticml" is imported as block XML,
             // "scl" as an external source, and anything else fails the entry.
-            if (string.Equals(detail, "simaticml", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(format, "simaticml", StringComparison.OrdinalIgnoreCase))
             {
                 if (string.Equals(task.Kind, "txt2lad", StringComparison.OrdinalIgnoreCase))
                 {
@@ -1479,13 +1479,13 @@ public class AddIn : ContextMenuAddIn
                     ImportBlock(group, entry.BlockName, resultXml);
                 }
             }
-            else if (string.Equals(detail, "scl", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(format, "scl", StringComparison.OrdinalIgnoreCase))
             {
                 ImportSclSource(group, entry.BlockName, resultXml);
             }
             else
             {
-                throw new InvalidOperationException("未知的结果格式：" + detail);
+                throw new InvalidOperationException("未知的结果格式：" + format);
             }
 
             entry.Imported = true;
@@ -1530,15 +1530,15 @@ public class AddIn : ContextMenuAddIn
     {
         try
         {
-            string? detail;
+            string? format;
             string? result;
-            JobState state = api.GetState(jobId, out result, out detail);
+            JobState state = api.GetState(jobId, out result, out format);
             if (state != JobState.Done || result == null)
                 throw new InvalidOperationException("云端未返回" + DocLabel(kind) + "。");
             if (string.Equals(kind, "tia-context", StringComparison.OrdinalIgnoreCase))
             {
-                if (!string.Equals(detail, "json", StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidOperationException("未知的结果格式：" + detail);
+                if (!string.Equals(format, "json", StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidOperationException("未知的结果格式：" + format);
                 // The JSON is parsed before it is written, so a result that does not parse fails
                 // the entry and leaves no file on disk.
                 TiaContextResult.Parse(result);
@@ -1548,8 +1548,8 @@ public class AddIn : ContextMenuAddIn
             }
             else
             {
-                if (!string.Equals(detail, "markdown", StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidOperationException("未知的结果格式：" + detail);
+                if (!string.Equals(format, "markdown", StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidOperationException("未知的结果格式：" + format);
                 entry.ResultPath = WriteResultFile(jobId, entry.BlockName, result, DocLabel(kind), "md");
             }
             entry.Imported = true;
