@@ -2248,7 +2248,7 @@ public class AddIn : ContextMenuAddIn
     {
         // This name is used for the temporary external source. For example, "Motor" gives
         // "Motor_scl".
-        string unique = blockName + "_scl";
+        string sourceName = blockName + "_scl";
         string tempFile = Path.Combine(Path.GetTempPath(), "ladmigr_scl_" + blockName + ".scl");
         try
         {
@@ -2263,17 +2263,15 @@ public class AddIn : ContextMenuAddIn
             if (plcSoftware == null)
                 throw new InvalidOperationException("无法定位块组对应的 PlcSoftware。");
 
-            PlcExternalSourceSystemGroup esg = plcSoftware.ExternalSourceGroup;
-
-            PlcExternalSourceGroup root = esg;
+            PlcExternalSourceGroup root = plcSoftware.ExternalSourceGroup;
             // A leftover source with the same name is deleted so that CreateFromFile does not
             // collide with it.
-            PlcExternalSource? existing = root.ExternalSources.Find(unique);
+            PlcExternalSource? existing = root.ExternalSources.Find(sourceName);
             if (existing != null)
                 existing.Delete();
 
             PlcExternalSource src = root.ExternalSources.CreateFromFile(
-                unique,
+                sourceName,
                 tempFile);
             // Blocks are generated from the source, then the source itself is removed, so only the
             // generated blocks remain in the project.
