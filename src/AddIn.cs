@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -498,7 +499,7 @@ public class AddIn : ContextMenuAddIn
 
             // Upload to cloud server and get a viewer link
             string link;
-            using (var api = new Services.BlockViewerApi(CloudBaseUrl, null))
+            using (var api = new BlockViewerApi(CloudBaseUrl, null))
             {
                 PaymentQuote? quote;
                 // Every paid command follows this flow. The free submit either succeeds, or fails
@@ -2119,16 +2120,16 @@ public class AddIn : ContextMenuAddIn
         // bytes, as most Chinese characters do.
         description = TruncateUtf8(description ?? "", 120);
 
-        using (var http = new System.Net.Http.HttpClient())
+        using (var http = new HttpClient())
         {
             string body = Json.Stringify(new Dictionary<string, object?>
             {
                 ["orderId"] = orderId, ["description"] = description, ["amount"] = amountFen
             });
-            using (var req = new System.Net.Http.HttpRequestMessage(
-                    System.Net.Http.HttpMethod.Post, orderUrl))
+            using (var req = new HttpRequestMessage(
+                    HttpMethod.Post, orderUrl))
             {
-                req.Content = new System.Net.Http.StringContent(body, Encoding.UTF8, "application/json");
+                req.Content = new StringContent(body, Encoding.UTF8, "application/json");
                 // The call blocks on .Result, so failures arrive wrapped in AggregateException.
                 // Unwrap peels that off before any message is shown.
                 using (var resp = http.SendAsync(req).Result)
@@ -2183,7 +2184,7 @@ public class AddIn : ContextMenuAddIn
         string tempFile = Path.Combine(Path.GetTempPath(), "ladmigr_" + block.Name + ".xml");
         try
         {
-            block.Export(new System.IO.FileInfo(tempFile), ExportOptions.WithDefaults);
+            block.Export(new FileInfo(tempFile), ExportOptions.WithDefaults);
             return File.ReadAllText(tempFile);
         }
         finally
@@ -2209,7 +2210,7 @@ public class AddIn : ContextMenuAddIn
             File.WriteAllText(tempFile, doc.ToString(SaveOptions.DisableFormatting));
             // With Override, an earlier "_scl" block of the same name in the group is replaced.
             IList<PlcBlock> imported = group.Blocks.Import(
-                new System.IO.FileInfo(tempFile),
+                new FileInfo(tempFile),
                 ImportOptions.Override,
                 SWImportOptions.None);
             // Only the first imported block is renamed, to the source name plus "_scl". For
@@ -2233,7 +2234,7 @@ public class AddIn : ContextMenuAddIn
         {
             File.WriteAllText(tempFile, xml);
             IList<PlcBlock> imported = group.Blocks.Import(
-                new System.IO.FileInfo(tempFile),
+                new FileInfo(tempFile),
                 ImportOptions.Override,
                 SWImportOptions.None);
             return imported.Count > 0 ? imported[0].Name : null;
