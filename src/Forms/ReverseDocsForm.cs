@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Windows.Forms;
+using MigratorAddIn.Services;
 
 namespace MigratorAddIn.Forms
 {
@@ -173,7 +174,7 @@ namespace MigratorAddIn.Forms
             }
 
             string error;
-            if (MigratorAddIn.Services.UrlLauncher.TryOpen(_savedPath, out error)) return;
+            if (UrlLauncher.TryOpen(_savedPath, out error)) return;
 
             MessageBox.Show(this,
                 "无法在插件中打开文档（TIA 插件环境限制）：\r\n" + error + "\r\n\r\n请使用“保存为...”后手动打开。",

@@ -140,9 +140,8 @@ namespace MigratorAddIn.Forms
 
         private async void OnPollTick(object sender, EventArgs e)
         {
-            var watch = _pollWatch;
             // This is checked before any request, so Paid stays false on timeout.
-            if (watch.Elapsed > s_PaymentTimeout)
+            if (_pollWatch.Elapsed > s_PaymentTimeout)
             {
                 _pollTimer.Stop();
                 _titleLabel.Text = "支付超时";
