@@ -24,9 +24,6 @@ namespace MigratorAddIn.Services
         /// </summary>
         private readonly string _filePath;
 
-        /// <summary>True when the last Load found the file but could not read it.</summary>
-        private bool _unreadable;
-
         public TaskStore() : this(DefaultPath())
         {
         }
@@ -59,8 +56,14 @@ namespace MigratorAddIn.Services
         /// </summary>
         public List<TaskRecord> Load()
         {
+            return Load(out _);
+        }
+
+        /// <summary><paramref name="unreadable"/> is true when the file exists but could not be read.</summary>
+        private List<TaskRecord> Load(out bool unreadable)
+        {
             var tasks = new List<TaskRecord>();
-            _unreadable = false;
+            unreadable = false;
             try
             {
                 // A missing or blank file gives an empty list without any error.
@@ -82,7 +85,7 @@ namespace MigratorAddIn.Services
             {
                 // Any failure throws away the records read so far, rather than returning a partial
                 // list.
-                _unreadable = true;
+                unreadable = true;
                 return new List<TaskRecord>();
             }
             return tasks;
@@ -130,8 +133,8 @@ namespace MigratorAddIn.Services
             if (task == null) throw new ArgumentNullException("task");
             // Each call reloads and rewrites the whole file. A file that could not be read is left
             // as it is, so its records are not overwritten; the next call saves the task again.
-            var tasks = Load();
-            if (_unreadable) return;
+            var tasks = Load(out bool unreadable);
+            if (unreadable) return;
             // Ids are matched ordinally and the first match is replaced. Two null Ids count as
             // equal.
             var index = tasks.FindIndex(t => string.Equals(t.Id, task.Id, StringComparison.Ordinal));
